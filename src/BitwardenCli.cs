@@ -308,7 +308,7 @@ namespace Substantive.Extensions.Configuration.Bitwarden
         /// <param name="collectionId">The identifier of the collection to filter items by. If empty, items are not filtered by collection.</param>
         /// <returns>A task that represents the asynchronous operation. The task result contains a list of items, or null if the
         /// response cannot be deserialized.</returns>
-        public async Task<List<Item>?> ListItemsAsync(string searchPattern, string folderId = "", string collectionId = "", CancellationToken cancellationToken = default)
+        public async Task<List<Item>?> ListItemsAsync(string searchPattern, string folderId, string collectionId = "", CancellationToken cancellationToken = default)
         {
             // Each filter is added only when it is non-empty. With all three empty, the command
             // matches the parameterless overload.

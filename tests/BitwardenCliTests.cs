@@ -1,0 +1,105 @@
+using Xunit;
+
+namespace Substantive.Extensions.Configuration.Bitwarden.Tests
+{
+    /// <summary>
+    /// Logs in with the API key once; the tests here only read the vault.
+    /// </summary>
+    public sealed class ApiKeyLogin : IDisposable
+    {
+        internal BitwardenCli Cli { get; } = new BitwardenCli();
+        public string Session { get; }
+
+        public ApiKeyLogin()
+        {
+            Session = Cli.LogInUsingApiAsync(Vault.Url, Vault.ClientId, Vault.ClientSecret, Vault.Password).GetAwaiter().GetResult();
+        }
+
+        public void Dispose() => Cli.Dispose();
+    }
+
+    public class VaultQueryTests(ApiKeyLogin login) : IClassFixture<ApiKeyLogin>
+    {
+        private readonly BitwardenCli cli = login.Cli;
+
+        [Fact]
+        public async Task LogInUsingApi_ThenStatusNamesTheAccount()
+        {
+            var status = await cli.StatusAsync();
+
+            Assert.NotEmpty(login.Session);
+            Assert.Equal((Vault.Url, Vault.Email), (status!.ServerUrl.ToString(), status.UserEmail));
+            Assert.EndsWith("locked", status.StatusText);
+            Assert.Equal("6f1d2a4e-3b7c-4f0e-9a21-5c8d7e6f1a01", status.UserId);
+            Assert.True(status.LastSync > DateTime.UtcNow.AddHours(-1));
+        }
+
+        [Fact]
+        public async Task ListItems_AllBySearchByFolderAndByCollection()
+        {
+            Assert.Equal(6, (await cli.ListItemsAsync())!.Count);
+            Assert.Equal("GitHub", Assert.Single((await cli.ListItemsAsync("GitHub"))!).Name);
+            Assert.Equal("Mail", Assert.Single((await cli.ListItemsAsync("", Vault.FolderId))!).Name);
+            Assert.Equal("Acme API", Assert.Single((await cli.ListItemsAsync("", "", Vault.CollectionId))!).Name);
+        }
+
+        [Fact]
+        public async Task ListOrganisationsAndCollections()
+        {
+            var organization = Assert.Single((await cli.ListOrganisationsAsync())!);
+            var collection = Assert.Single((await cli.ListCollectionsAsync())!);
+
+            Assert.Equal(("Acme", "Shared"), (organization.Name, collection.Name));
+            Assert.Equal((Vault.CollectionId, organization.Id), (collection.Id, collection.OrganizationId));
+        }
+
+        [Fact]
+        public async Task GetItem_ByNameAndById_UnknownThrows()
+        {
+            var (success, message, item) = await cli.GetItemAsync("Mail");
+            Assert.Equal((true, "Success", "dev@example.test", Vault.FolderId), (success, message, item!.Login!.Username, item.FolderId));
+
+            Assert.Equal("Mail", (await cli.GetItemAsync(item.Id)).item!.Name);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => cli.GetItemAsync("No such item"));
+        }
+
+        [Fact]
+        public async Task IsBitwardenCliInstalled_WithBwOnPath()
+        {
+            Assert.True(await cli.IsBitwardenCliInstalled());
+        }
+    }
+
+    public class LoginTests
+    {
+        [Fact]
+        public async Task LogIn_WithTwoStepCode_CachesTheSession()
+        {
+            using var cli = new BitwardenCli();
+
+            Assert.NotEmpty(await cli.LogInAsync(Vault.Url, Vault.Email, Vault.Password, Vault.Code));
+            Assert.Equal(6, (await cli.ListItemsAsync())!.Count);
+        }
+
+        [Fact]
+        public async Task LogIn_Fails_OnWrongPasswordOrMissingCode()
+        {
+            using var cli = new BitwardenCli();
+
+            await Assert.ThrowsAsync<InvalidOperationException>(() => cli.LogInAsync(Vault.Url, Vault.Email, "wrong password", Vault.Code));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => cli.LogInAsync(Vault.Url, Vault.Email, Vault.Password));
+        }
+
+        [Fact]
+        public async Task LogOut_ThenNothingAnswersUntilTheNextLogin()
+        {
+            using var cli = new BitwardenCli();
+            await cli.LogInUsingApiAsync(Vault.Url, Vault.ClientId, Vault.ClientSecret, Vault.Password);
+
+            Assert.True(await cli.TryLogOutAsync());
+            Assert.False(await cli.TryLogOutAsync());
+            await Assert.ThrowsAsync<InvalidOperationException>(() => cli.LogOutAsync());
+            await Assert.ThrowsAsync<InvalidOperationException>(() => new BitwardenCli().ListItemsAsync());
+        }
+    }
+}
