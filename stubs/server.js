@@ -41,7 +41,6 @@ const accountKeys = {
   signatureKeyPair: null,
   securityState: null,
 };
-const kdf = { Kdf: 0, KdfIterations: iterations, KdfMemory: null, KdfParallelism: null };
 const masterPasswordUnlock = {
   Kdf: { KdfType: 0, Iterations: iterations, Memory: null, Parallelism: null },
   MasterKeyEncryptedUserKey: protectedKey,
@@ -50,7 +49,7 @@ const masterPasswordUnlock = {
 const now = new Date().toISOString();
 
 // The vault, encrypted once at start so that every sync gives the same ids and values.
-const items = vault.items.map((item) => {
+const ciphers = vault.items.map((item) => {
   const key = item.organizationId ? orgKeys[item.organizationId] : userKey;
   return {
     Object: 'cipherDetails', Id: crypto.randomUUID(), OrganizationId: item.organizationId || null,
@@ -65,42 +64,41 @@ const items = vault.items.map((item) => {
   };
 });
 
-function sync() {
-  const organizations = vault.organizations.map((org) => ({
-    Object: 'profileOrganization', Id: org.id, Name: org.name,
-    Key: `4.${b64(crypto.publicEncrypt({ key: rsa.publicKey, oaepHash: 'sha1' }, orgKeys[org.id]))}`,
-    Type: 2, Status: 2, Enabled: true, Seats: 5, MaxCollections: 5, UsePolicies: false, UseTotp: false,
-    UsersGetPremium: false, UsePasswordManager: true, Permissions: null,
-  }));
-  return {
-    Object: 'sync',
-    Profile: {
-      Object: 'profile', Id: vault.userId, Name: vault.name, Email: vault.email, EmailVerified: true, Premium: false,
-      PremiumFromOrganization: false, Culture: 'en-US', TwoFactorEnabled: Boolean(vault.twoFactorCode), Key: protectedKey,
-      PrivateKey: privateKey, AccountKeys: accountKeys, SecurityStamp: vault.userId, ForcePasswordReset: false,
-      UsesKeyConnector: false, CreationDate: now, VerifyDevices: false, AvatarColor: null, Providers: [],
-      ProviderOrganizations: [], Organizations: organizations,
-    },
-    Folders: vault.folders.map((f) => ({ Id: f.id, Name: encrypt(f.name, userKey), RevisionDate: now })),
-    Collections: vault.organizations.flatMap((org) => org.collections.map((c) => ({
-      Object: 'collectionDetails', Id: c.id, OrganizationId: org.id, Name: encrypt(c.name, orgKeys[org.id]),
-      ExternalId: null, ReadOnly: false, HidePasswords: false, Manage: true,
-    }))),
-    Ciphers: items, Domains: null, Policies: [], Sends: [], UserDecryption: { MasterPasswordUnlock: masterPasswordUnlock },
-  };
-}
+const sync = {
+  Object: 'sync',
+  Profile: {
+    Object: 'profile', Id: vault.userId, Name: vault.name, Email: vault.email, EmailVerified: true, Premium: false,
+    PremiumFromOrganization: false, Culture: 'en-US', TwoFactorEnabled: Boolean(vault.twoFactorCode), Key: protectedKey,
+    PrivateKey: privateKey, AccountKeys: accountKeys, SecurityStamp: vault.userId, ForcePasswordReset: false,
+    UsesKeyConnector: false, CreationDate: now, VerifyDevices: false, AvatarColor: null, Providers: [],
+    ProviderOrganizations: [],
+    Organizations: vault.organizations.map((org) => ({
+      Object: 'profileOrganization', Id: org.id, Name: org.name,
+      Key: `4.${b64(crypto.publicEncrypt({ key: rsa.publicKey, oaepHash: 'sha1' }, orgKeys[org.id]))}`,
+      Type: 2, Status: 2, Enabled: true, Seats: 5, MaxCollections: 5, UsePolicies: false, UseTotp: false,
+      UsersGetPremium: false, UsePasswordManager: true, Permissions: null,
+    })),
+  },
+  Folders: vault.folders.map((f) => ({ Id: f.id, Name: encrypt(f.name, userKey), RevisionDate: now })),
+  Collections: vault.organizations.flatMap((org) => org.collections.map((c) => ({
+    Object: 'collectionDetails', Id: c.id, OrganizationId: org.id, Name: encrypt(c.name, orgKeys[org.id]),
+    ExternalId: null, ReadOnly: false, HidePasswords: false, Manage: true,
+  }))),
+  Ciphers: ciphers, Domains: null, Policies: [], Sends: [], UserDecryption: { MasterPasswordUnlock: masterPasswordUnlock },
+};
 
-function token(clientId) {
+function token() {
   const seconds = Math.floor(Date.now() / 1000);
   const part = (value) => Buffer.from(JSON.stringify(value)).toString('base64url');
   const payload = {
     sub: vault.userId, email: vault.email, name: vault.name, premium: false, nbf: seconds, exp: seconds + 3600,
-    iss: `${base}/identity`, email_verified: true, amr: ['Application'], client_id: clientId, scope: ['api', 'offline_access'],
+    iss: `${base}/identity`, email_verified: true, amr: ['Application'], client_id: 'cli', scope: ['api', 'offline_access'],
   };
   return {
     access_token: `${part({ alg: 'RS256', typ: 'JWT' })}.${part(payload)}.${crypto.randomBytes(32).toString('base64url')}`,
     expires_in: 3600, token_type: 'Bearer', refresh_token: crypto.randomBytes(32).toString('hex'), scope: 'api offline_access',
-    Key: protectedKey, PrivateKey: privateKey, AccountKeys: accountKeys, ...kdf, ForcePasswordReset: false,
+    Key: protectedKey, PrivateKey: privateKey, AccountKeys: accountKeys, Kdf: 0, KdfIterations: iterations, KdfMemory: null, KdfParallelism: null,
+    ForcePasswordReset: false,
     ResetMasterPassword: false, MasterPasswordPolicy: null, ApiUseKeyConnector: false,
     UserDecryptionOptions: { HasMasterPassword: true, MasterPasswordUnlock: masterPasswordUnlock, Object: 'userDecryptionOptions' },
   };
@@ -120,15 +118,15 @@ function connectToken(form) {
   switch (form.get('grant_type')) {
     case 'client_credentials':
       return form.get('client_id') === vault.clientId && form.get('client_secret') === vault.clientSecret
-        ? [200, token('cli')] : [400, { error: 'invalid_client' }];
+        ? [200, token()] : [400, { error: 'invalid_client' }];
     case 'password':
       if (form.get('username').toLowerCase() !== email || form.get('password') !== passwordHash) return [400, badPassword];
       if (vault.twoFactorCode && (form.get('twoFactorProvider') !== '0' || form.get('twoFactorToken') !== String(vault.twoFactorCode))) {
         return [400, twoFactorRequired];
       }
-      return [200, token('cli')];
+      return [200, token()];
     case 'refresh_token':
-      return [200, token('cli')];
+      return [200, token()];
     default:
       return [400, { error: 'unsupported_grant_type' }];
   }
@@ -148,7 +146,7 @@ function route(method, path, body) {
     case 'POST /identity/connect/token':
       return connectToken(new URLSearchParams(body));
     case 'GET /api/sync':
-      return [200, sync()];
+      return [200, sync];
     case 'POST /api/accounts/verify-password':
       return JSON.parse(body || '{}').masterPasswordHash === passwordHash
         ? [200, null] : [400, { message: 'Invalid password.', object: 'error' }];
