@@ -12,7 +12,7 @@ namespace Substantive.Extensions.Configuration.Bitwarden.Tests
 
         public ApiKeyLogin()
         {
-            Session = Cli.LogInUsingApiAsync(Vault.Url, Vault.ClientId, Vault.ClientSecret, Vault.Password).GetAwaiter().GetResult();
+            Session = Vault.LogInWithApiKey(() => Cli.LogInUsingApiAsync(Vault.Url, Vault.ClientId, Vault.ClientSecret, Vault.Password).GetAwaiter().GetResult());
         }
 
         public void Dispose() => Cli.Dispose();
@@ -87,14 +87,25 @@ namespace Substantive.Extensions.Configuration.Bitwarden.Tests
             using var cli = new BitwardenCli();
 
             await Assert.ThrowsAsync<InvalidOperationException>(() => cli.LogInAsync(Vault.Url, Vault.Email, "wrong password", Vault.Code));
-            await Assert.ThrowsAsync<InvalidOperationException>(() => cli.LogInAsync(Vault.Url, Vault.Email, Vault.Password));
+
+            // Without a code, bw would wait at its prompt for one: BW_NOINTERACTION makes it fail at
+            // once. It stays set for this call alone: with it, `login --apikey` skips its sync far more often.
+            Environment.SetEnvironmentVariable("BW_NOINTERACTION", "true");
+            try
+            {
+                await Assert.ThrowsAsync<InvalidOperationException>(() => cli.LogInAsync(Vault.Url, Vault.Email, Vault.Password));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("BW_NOINTERACTION", null);
+            }
         }
 
         [Fact]
         public async Task LogOut_ThenNothingAnswersUntilTheNextLogin()
         {
             using var cli = new BitwardenCli();
-            await cli.LogInUsingApiAsync(Vault.Url, Vault.ClientId, Vault.ClientSecret, Vault.Password);
+            Vault.LogInWithApiKey(() => cli.LogInUsingApiAsync(Vault.Url, Vault.ClientId, Vault.ClientSecret, Vault.Password).GetAwaiter().GetResult());
 
             Assert.True(await cli.TryLogOutAsync());
             Assert.False(await cli.TryLogOutAsync());

@@ -21,7 +21,7 @@ namespace Substantive.Extensions.Configuration.Bitwarden.Tests
         [Fact]
         public void Build_LoadsEveryNamedItem()
         {
-            var configuration = Build();
+            var configuration = Vault.LogInWithApiKey(() => Build());
 
             var keys = configuration.AsEnumerable().Select(pair => pair.Key).Where(key => key.Contains(':')).Order();
             Assert.Equal(["Bitwarden:Acme API", "Bitwarden:Database", "Bitwarden:Deploy notes", "Bitwarden:GitHub", "Bitwarden:Mail"], keys);

@@ -1,3 +1,5 @@
+using System.Security.Authentication;
+
 namespace Substantive.Extensions.Configuration.Bitwarden.Tests
 {
     /// <summary>
@@ -13,5 +15,24 @@ namespace Substantive.Extensions.Configuration.Bitwarden.Tests
         public const int Code = 123456;
         public const string FolderId = "0c5e7f3a-1d2b-4c6e-8f90-a1b2c3d4e5f6";
         public const string CollectionId = "3e2d1c0b-9a8f-4e7d-8c6b-5a4f3e2d1c0b";
+
+        /// <summary>
+        /// bw 2025.10.0 now and then skips its sync after `login --apikey`; its unlock then ends
+        /// with no output, and the library throws AuthenticationException. Such a login is tried
+        /// again, four times at most.
+        /// </summary>
+        public static T LogInWithApiKey<T>(Func<T> login)
+        {
+            for (int attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    return login();
+                }
+                catch (AuthenticationException) when (attempt < 4)
+                {
+                }
+            }
+        }
     }
 }
