@@ -29,9 +29,9 @@ namespace Substantive.Extensions.Configuration.Bitwarden
         /// <summary>
         /// Gets the date and time of the last synchronization operation.
         /// </summary>
-        /// <remarks>The value reflects the most recent successful sync activity. Use this property to
-        /// determine how recently the data was updated.</remarks>
-        [JsonPropertyName("lastSync")] public DateTime LastSync { get; set; }
+        /// <remarks>The value reflects the most recent successful sync activity, and is null before any
+        /// sync. Use this property to determine how recently the data was updated.</remarks>
+        [JsonPropertyName("lastSync")] public DateTime? LastSync { get; set; }
 
         /// <summary>
         /// Gets the email address associated with the current user.
@@ -135,9 +135,9 @@ namespace Substantive.Extensions.Configuration.Bitwarden
             _ = await ExecuteBitWardenCommandLineAsync(cmd, cancellationToken)
                             .ConfigureAwait(false);
 
-            // An otp of -1 or below sends no two-factor options. Zero or more is sent as a code,
-            // e.g. 123456 gives "--method 0 --code 123456".
-            string otpMethod = otp > -1 ? $"--method 0 --code {otp}" : string.Empty;
+            // An otp of -1 or below sends no two-factor options. Zero or more is sent as a code of
+            // at least six digits, e.g. 12345 gives "--method 0 --code 012345".
+            string otpMethod = otp > -1 ? $"--method 0 --code {otp:D6}" : string.Empty;
 
             // `--raw` makes the CLI print only the session key, so the output can be cached as is.
             string result = await ExecuteBitWardenCommandLineAsync($"login {EscapeArgument(userName)} {EscapeArgument(password)} --raw {otpMethod}", cancellationToken)
@@ -396,8 +396,17 @@ namespace Substantive.Extensions.Configuration.Bitwarden
             // split.
             string cmd = $"get item {EscapeArgument(id_or_name)} --session \"{m_session}\"";
 
-            var json = await ExecuteBitWardenCommandLineAsync(cmd, cancellationToken)
+            string json;
+            try
+            {
+                json = await ExecuteBitWardenCommandLineAsync(cmd, cancellationToken)
                                         .ConfigureAwait(false);
+            }
+            catch (InvalidOperationException ex) when (ex.InnerException is not OperationCanceledException)
+            {
+                // A nonzero exit, such as "Not found.", is the failure message with no item.
+                return (false, ex.Message, null);
+            }
 
             // Output that parses as JSON is deserialized. Anything else comes back as the failure
             // message with no item. The JSON "null" gives success with a null item.
@@ -409,7 +418,8 @@ namespace Substantive.Extensions.Configuration.Bitwarden
         /// <summary>
         /// Runs `bw` with the argument string as a single command line, capturing stdout and
         /// stderr. Callers must therefore escape each value they insert. Every failure surfaces as
-        /// InvalidOperationException.
+        /// InvalidOperationException, whose message leaves out the arguments, as they may hold a
+        /// password.
         /// </summary>
         private async Task<string> ExecuteBitWardenCommandLineAsync(string arguments, CancellationToken cancellationToken = default)
         {
@@ -422,6 +432,7 @@ namespace Substantive.Extensions.Configuration.Bitwarden
                                         .WithArguments(arguments)
                                         .WithStandardOutputPipe(PipeTarget.ToStringBuilder(output))
                                         .WithStandardErrorPipe(PipeTarget.ToStringBuilder(error))
+                                        .WithValidation(CommandResultValidation.None)
                                         .ExecuteAsync(cancellationToken);
 
                 // Check for success
@@ -429,7 +440,7 @@ namespace Substantive.Extensions.Configuration.Bitwarden
                 {
                     // This exception is caught by the catch below and wrapped again, so callers
                     // always see the outer message.
-                    throw new InvalidOperationException($"Error executing command {arguments}: {error}");
+                    throw new InvalidOperationException($"Error executing command: {error}");
                 }
 
                 return output.ToString();
@@ -439,7 +450,7 @@ namespace Substantive.Extensions.Configuration.Bitwarden
                 // Cancellation and failure to start also arrive here. They surface as
                 // InvalidOperationException carrying stderr so far and the original exception as
                 // inner.
-                throw new InvalidOperationException($"Failed to execute Bitwarden CLI command: {arguments} : {error}", ex);
+                throw new InvalidOperationException($"Failed to execute Bitwarden CLI command: {error}", ex);
             }
         }
 
@@ -500,7 +511,7 @@ namespace Substantive.Extensions.Configuration.Bitwarden
         {
             try
             {
-                _ = JsonDocument.Parse(jsonString);
+                JsonDocument.Parse(jsonString).Dispose();
                 return true;
             }
             catch (JsonException)

@@ -9,7 +9,8 @@ namespace Substantive.Extensions.Configuration.Bitwarden
 {
     /// <summary>
     /// Turns every named vault item into a key "Bitwarden:&lt;name&gt;" whose value is the item
-    /// serialized as JSON.
+    /// serialized as JSON. Of items whose names are equal, letter case aside, the first is
+    /// kept.
     /// </summary>
     internal class BitwardenConfigurationProvider : ConfigurationProvider
     {
@@ -63,12 +64,13 @@ namespace Substantive.Extensions.Configuration.Bitwarden
             // Load the keys into the configuration provider
 
             Data = itemsList!.Where(item => !string.IsNullOrWhiteSpace(item.Name))
+                            .DistinctBy(item => item.Name, StringComparer.OrdinalIgnoreCase)
                             .ToDictionary(
                                 item => $"Bitwarden:{item.Name}",
                                 item => JsonSerializer.Serialize(item),
                                 StringComparer.OrdinalIgnoreCase);
 
-            // The count includes items skipped for blank names.
+            // The count includes items skipped for blank or repeated names.
             logger.LogTrace($"Successfully loaded {itemsList!.Count} item from {nameof(BitwardenConfigurationProvider)}");
         }
     }

@@ -37,7 +37,7 @@ namespace Substantive.Extensions.Configuration.Bitwarden.Tests
         [Fact]
         public async Task ListItems_AllBySearchByFolderAndByCollection()
         {
-            Assert.Equal(6, (await cli.ListItemsAsync())!.Count);
+            Assert.Equal(7, (await cli.ListItemsAsync())!.Count);
             Assert.Equal("GitHub", Assert.Single((await cli.ListItemsAsync("GitHub"))!).Name);
             Assert.Equal("Mail", Assert.Single((await cli.ListItemsAsync("", Vault.FolderId))!).Name);
             Assert.Equal("Acme API", Assert.Single((await cli.ListItemsAsync("", "", Vault.CollectionId))!).Name);
@@ -54,13 +54,15 @@ namespace Substantive.Extensions.Configuration.Bitwarden.Tests
         }
 
         [Fact]
-        public async Task GetItem_ByNameAndById_UnknownThrows()
+        public async Task GetItem_ByNameAndById_UnknownFails()
         {
             var (success, message, item) = await cli.GetItemAsync("Mail");
             Assert.Equal((true, "Success", "dev@example.test", Vault.FolderId), (success, message, item!.Login!.Username, item.FolderId));
 
             Assert.Equal("Mail", (await cli.GetItemAsync(item.Id)).item!.Name);
-            await Assert.ThrowsAsync<InvalidOperationException>(() => cli.GetItemAsync("No such item"));
+            var unknown = await cli.GetItemAsync("No such item");
+            Assert.Equal((false, null), (unknown.success, unknown.item));
+            Assert.EndsWith("Not found.", unknown.message);
         }
 
         [Fact]
@@ -77,8 +79,15 @@ namespace Substantive.Extensions.Configuration.Bitwarden.Tests
         {
             using var cli = new BitwardenCli();
 
-            Assert.NotEmpty(await cli.LogInAsync(Vault.Url, Vault.Email, Vault.Password, Vault.Code));
-            Assert.Equal(6, (await cli.ListItemsAsync())!.Count);
+            // bw now and then skips its sync after a login, as after `login --apikey` (Vault.LogInWithApiKey),
+            // and then lists no items: such a login is tried again, four times at most.
+            int count = 0;
+            for (int attempt = 0; attempt < 4 && count == 0; attempt++)
+            {
+                Assert.NotEmpty(await cli.LogInAsync(Vault.Url, Vault.Email, Vault.Password, Vault.Code));
+                count = (await cli.ListItemsAsync())!.Count;
+            }
+            Assert.Equal(7, count);
         }
 
         [Fact]
@@ -86,7 +95,8 @@ namespace Substantive.Extensions.Configuration.Bitwarden.Tests
         {
             using var cli = new BitwardenCli();
 
-            await Assert.ThrowsAsync<InvalidOperationException>(() => cli.LogInAsync(Vault.Url, Vault.Email, "wrong password", Vault.Code));
+            var error = await Assert.ThrowsAsync<InvalidOperationException>(() => cli.LogInAsync(Vault.Url, Vault.Email, "wrong password", Vault.Code));
+            Assert.DoesNotContain("wrong password", error.ToString());
 
             // Without a code, bw would wait at its prompt for one: BW_NOINTERACTION makes it fail at
             // once. It stays set for this call alone: with it, `login --apikey` skips its sync far more often.
@@ -109,6 +119,7 @@ namespace Substantive.Extensions.Configuration.Bitwarden.Tests
 
             Assert.True(await cli.TryLogOutAsync());
             Assert.False(await cli.TryLogOutAsync());
+            Assert.Null((await cli.StatusAsync())!.LastSync);
             await Assert.ThrowsAsync<InvalidOperationException>(() => cli.LogOutAsync());
             await Assert.ThrowsAsync<InvalidOperationException>(() => new BitwardenCli().ListItemsAsync());
         }

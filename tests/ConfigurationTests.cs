@@ -23,6 +23,7 @@ namespace Substantive.Extensions.Configuration.Bitwarden.Tests
         {
             var configuration = Vault.LogInWithApiKey(() => Build());
 
+            // The vault holds "Deploy notes" twice: it is one key.
             var keys = configuration.AsEnumerable().Select(pair => pair.Key).Where(key => key.Contains(':')).Order();
             Assert.Equal(["Bitwarden:Acme API", "Bitwarden:Database", "Bitwarden:Deploy notes", "Bitwarden:GitHub", "Bitwarden:Mail"], keys);
 

@@ -12,7 +12,7 @@ namespace Substantive.Extensions.Configuration.Bitwarden.Tests
         public const string Password = "correct horse battery staple";
         public const string ClientId = "user.6f1d2a4e-3b7c-4f0e-9a21-5c8d7e6f1a01";
         public const string ClientSecret = "s3cr3tApiKeyForTests";
-        public const int Code = 123456;
+        public const int Code = 012345;
         public const string FolderId = "0c5e7f3a-1d2b-4c6e-8f90-a1b2c3d4e5f6";
         public const string CollectionId = "3e2d1c0b-9a8f-4e7d-8c6b-5a4f3e2d1c0b";
 
