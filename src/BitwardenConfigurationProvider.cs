@@ -48,7 +48,7 @@ namespace Substantive.Extensions.Configuration.Bitwarden
 
             // Login to Bitwarden using provided credentials
 
-            string? session = Task.Run(async () => await bitwardenCli.LogInUsingApiAsync(options.Uri, options.ClientId, options.ClientSecret, options.Password)
+            _ = Task.Run(async () => await bitwardenCli.LogInUsingApiAsync(options.Uri, options.ClientId, options.ClientSecret, options.Password)
                             .ConfigureAwait(false))
                             .GetAwaiter()
                             .GetResult();
